@@ -87,7 +87,7 @@ namespace TalreTo
             {
                 // Resolving "/" against the update URL yields the site root, so registration opens
                 // the website's front page rather than the update folder.
-                Process.Start(new ProcessStartInfo(new Uri(new Uri("http://203.0.113.5/update/"), "/").AbsoluteUri)
+                Process.Start(new ProcessStartInfo(new Uri(Updater.Server, "/").AbsoluteUri)
                     { UseShellExecute = true });
             }
             catch (Exception ex) { MessageBox.Show(this, L.T("Browser tidak bisa dibuka: ", "Cannot open the browser: ") + ex.Message, Title); }
