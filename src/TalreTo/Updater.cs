@@ -71,6 +71,7 @@ namespace TalreTo
         internal static async Task<Manifest> Fetch()
         {
             string text = await Http.GetStringAsync(new Uri(Server, ManifestName));
+            var bad = new InvalidDataException("The update list from the server cannot be read.");
             var m = new Manifest();
             var news = new List<string>();
             bool versioned = false;
@@ -84,9 +85,9 @@ namespace TalreTo
                          && long.TryParse(f[2], NumberStyles.None, CultureInfo.InvariantCulture, out size)
                          && f[3].Length == 64 && f[3].All(Uri.IsHexDigit))
                     m.Files.Add(new ManifestFile { Name = f[1], Size = size, Sha = f[3].ToLowerInvariant() });
-                else if (line.Trim().Length > 0) throw new InvalidDataException("The update list from the server cannot be read.");
+                else if (line.Trim().Length > 0) throw bad;
             }
-            if (!versioned) throw new InvalidDataException("The update list from the server cannot be read.");
+            if (!versioned) throw bad;
             m.News = string.Join("\n", news);
             return m;
         }
