@@ -158,9 +158,10 @@ namespace TalreTo
                     "Cannot write to the game folder. Move the game folder outside Program Files.");
                 return false;
             }
-            catch (InvalidDataException ex)
+            catch (IOException ex)
             {
-                // an integrity failure is never "offline" — fail closed, loudly
+                // an integrity failure, or a local write that fails partway through the files
+                // (a full disk, a locked file), is never "offline" — fail closed, loudly
                 Fail(ex.Message, ex.Message);
                 return false;
             }

@@ -122,7 +122,7 @@ namespace TalreTo.Tests
             _http.Stop();
             var offline = await Record.ExceptionAsync(() => Updater.Fetch());
             Assert.NotNull(offline);
-            Assert.IsNotType<InvalidDataException>(offline);
+            Assert.False(offline is IOException, "UpdateStep fails closed on an IOException, so no server must not raise one");
         }
 
         public void Dispose()
