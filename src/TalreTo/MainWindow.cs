@@ -3,15 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace TalreTo
 {
@@ -27,7 +22,6 @@ namespace TalreTo
         private string _statusId = "Memeriksa update...", _statusEn = "Checking for updates...";
         private string _newsId = "Memuat berita...", _newsEn = "Loading news...";
 
-        private static readonly string SelfName = Path.GetFileName(Assembly.GetExecutingAssembly().Location);
         internal const string GameExe = "AlvoRio - TalreTo.exe";
         internal const string DefaultServer = "203.0.113.5";
 
@@ -62,9 +56,9 @@ namespace TalreTo
         {
             var white = new SolidColorBrush(Colors.White);
             var dim = new SolidColorBrush(Color.FromArgb(0x55, 0xFF, 0xFF, 0xFF));
-            LangEnBtn.BorderBrush = L.Code == "en" ? (Brush)white : dim;
+            LangEnBtn.BorderBrush = L.Code == "en" ? white : dim;
             LangEnBtn.Opacity = L.Code == "en" ? 1.0 : 0.65;
-            LangIdBtn.BorderBrush = L.Code == "id" ? (Brush)white : dim;
+            LangIdBtn.BorderBrush = L.Code == "id" ? white : dim;
             LangIdBtn.Opacity = L.Code == "id" ? 1.0 : 0.65;
         }
         private void SetLang(string code)
