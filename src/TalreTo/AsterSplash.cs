@@ -197,11 +197,11 @@ namespace TalreTo
             // exited before move overwrites its exe.
             var bat = $"/c ping -n 3 127.0.0.1 >nul & move /y \"{dir}\\{SelfName}.new\" \"{dir}\\{SelfName}\" >nul & start \"\" \"{dir}\\{SelfName}\"";
             Process.Start(new ProcessStartInfo("cmd.exe", bat) { CreateNoWindow = true, UseShellExecute = false });
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
 
         private async void RetryClick(object sender, RoutedEventArgs e) => await Run();
-        private void ExitClick(object sender, RoutedEventArgs e) => System.Windows.Application.Current.Shutdown();
+        private void ExitClick(object sender, RoutedEventArgs e) => Application.Current.Shutdown();
         private void Drag(object sender, MouseButtonEventArgs e) { if (e.ChangedButton == MouseButton.Left) DragMove(); }
     }
 }
